@@ -1,0 +1,51 @@
+using System;
+using System.Xml;
+using System.Collections;
+namespace GarreLix.FileManage.Shared.NAnt
+{
+	public class Configs
+	{
+		public Config [] Items ;
+		public bool WaitEnd ;
+
+		public Configs()
+		{
+            
+		}
+        
+		public Configs ( string path )
+		{
+            // The reader is never closed here, so the file handle stays open until it is
+            // collected.
+            XmlTextReader reader = new XmlTextReader ( path ) ;
+
+			XmlDocument xdoc = new XmlDocument ( ) ;
+            xdoc.Load ( reader ) ;
+            XmlNode configs = xdoc.SelectSingleNode ( "/configurations" ) ;
+            
+			// When the attribute is absent this defaults to false, and a value that is not "true"
+			// or "false" throws a FormatException.
+			WaitEnd = configs.Attributes["waitEndKey"] != null ?
+					   Convert.ToBoolean ( configs.Attributes["waitEndKey"].Value )
+                       : false ;
+			XmlNodeList config_nodes = xdoc.SelectNodes ( "/configurations/configuration" );
+			ArrayList config_list = new ArrayList ( ) ;
+            
+            Config config ;
+            
+			// Each Config constructor can throw, and it can also prompt on the console, so one bad
+			// configuration stops the whole file from loading.
+			foreach ( XmlNode config_node in config_nodes )
+			{
+                config = new Config( config_node ) ;
+				config_list.Add ( config ) ;
+			}
+
+			// This closes standard output after all configurations are built, so console writes
+			// after this point produce no output.
+			System.Console.Out.Close ( ) ;
+
+			Items = (Config[])config_list.ToArray( typeof(Config) ) ;
+        }
+    }
+}
