@@ -173,6 +173,7 @@ namespace GarreLix.Code.Generators
 		OneOf,			// TOKEN1 | TOKEN2 :
 		OneBelow,		// OneBelow
 		OneOfAll,		// TOKEN1 & TOKEN2 :
+		Choice = OneOf,	// alias of OneOf
 	}	
 
 
@@ -393,6 +394,13 @@ namespace GarreLix.Code.Generators
 		PropertyRef,	// string that refers to a property ID (no spaces, no equal sign)
 		IDRef,			// string that refers to an ID
 		ExtendedIDRef,	// idem, but may point to a foreign script
+		Inherit,		// taken over from the enclosing context
+		MultiEnum,		// enum grouping, several values at once
+		RunOption,		// enum grouping naming the action to run
+		Normal = String,			// alias of String
+		TokenTypeString = String,	// alias of String
+		TokenTypeInteger = Int32,	// alias of Int32
+		Reference = IDRef,			// alias of IDRef
 	}
 
 
@@ -425,6 +433,8 @@ namespace GarreLix.Code.Generators
 		IP,					// IP location
 
 		Culture,			// CultureInfo technical name
+
+		Folder = LocalDirectory,	// alias of LocalDirectory
 	}
 
 
@@ -481,6 +491,17 @@ namespace GarreLix.Code.Generators
 		
 		/// <summary/>
 		public TokenAttributeAttribute()
+		{
+		}
+
+		/// <summary>
+		/// Creates a new attribute with an empty default value.
+		/// </summary>
+		/// <param name="name">Must not contain blanks or should be enclosed in double quotes e.g. "[expression]"
+		/// in order not to cause ambuigity with script scanner.</param>
+		public TokenAttributeAttribute(string name)
+			:
+			this(name, "")
 		{
 		}
 

@@ -59,4 +59,14 @@ namespace ZenviRa.Net.FTP
 		void FtpCommand(string command);
 		FtpResponse LastResponse{ get; }
 	}
+	public interface IFtpItem 
+	{
+		string Name{ get; }
+		string FullName{ get; }
+	}
+	public interface IFtpFileTransferArgs 
+	{
+		long TotalBytes{ get; }
+		long TotalBytesTransfered{ get; }
+	}
 }

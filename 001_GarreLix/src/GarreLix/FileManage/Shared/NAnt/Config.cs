@@ -88,6 +88,8 @@ namespace GarreLix.FileManage.Shared.NAnt
 			if ( ftp_settings_node != null )
 			{
 				FtpServer = ftp_settings_node.Attributes["server"].Value ;
+				// The folder is taken from the root of the FTP account.
+				FtpBaseFolder = "/" ;
 				FtpPort = ftp_settings_node.Attributes["port"] == null ? 21 : int.Parse ( ftp_settings_node.Attributes["port"].Value ) ;
 				FtpFolder = ftp_settings_node.Attributes["folder"].Value ;
 				FtpUsername = ftp_settings_node.Attributes["username"].Value ;

@@ -143,6 +143,7 @@ namespace GarreLix.FileManage.Shared.NAnt
                 var ftpRelPath = srcFile.RelPath.Replace('\\', '/').TrimStart(new char[] { '/' });
                 var ftpFile = baseDir.TrimEnd(new char[] { '/' }) + "/" + ftpRelPath;
                 var localFile = _outdir.TrimEnd(new char[] { '\\' }) + "\\" + ftpRelPath.Replace('/', '\\');
+                localFile = localFile.Replace('\\', Path.DirectorySeparatorChar);
 
                 // A source on another domain drops the current session. currAcct is updated next,
                 // so the following Ftp read reconnects with the new account.
@@ -152,7 +153,7 @@ namespace GarreLix.FileManage.Shared.NAnt
                 }
                 currAcct = srcFile.Ftp.Account;
 
-                int i = localFile.LastIndexOf('\\');
+                int i = localFile.LastIndexOf(Path.DirectorySeparatorChar);
                 var localDir = localFile.Substring(0, i);
                 if (!Directory.Exists(localDir))
                 {

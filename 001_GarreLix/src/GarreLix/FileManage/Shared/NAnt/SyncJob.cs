@@ -17,11 +17,10 @@ namespace GarreLix.FileManage.Shared.NAnt {
 	using global::NAnt.Core;
 	using global::NAnt.Core.Attributes;
 
-	using CodeTokenizers;
+	using GarreLix.Code.Generators;
 
-	using FirebirdSql.Data.Firebird;
+	using FirebirdSql.Data.FirebirdClient;
 
-	using GarreLix.FileManage.Shared.Log;
 
 	#endregion
 
@@ -300,9 +299,7 @@ namespace GarreLix.FileManage.Shared.NAnt {
 								config_path = path + "\\" + config_path;
 								if(!File.Exists(config_path)) {
 									if(!File.Exists(config_path + SyncJob.JobFileExtension)) {
-										// The message names a different extension from
-										// JobFileExtension, which is the extension actually tried.
-										throw new Exception("The specified *.ftpsyncjob file does not exists.\r\n" + SyncJob.UsageInfo);
+										throw new Exception("The specified *" + SyncJob.JobFileExtension + " file does not exists.\r\n" + SyncJob.UsageInfo);
 									}
 									config_path = config_path + SyncJob.JobFileExtension;
 								}
@@ -358,6 +355,13 @@ namespace GarreLix.FileManage.Shared.NAnt {
 		}
                   
 		public static void Execute() {
+			db_reload = mode.ToLower() == "dbsync";
+			if(db_reload || mode.ToLower() == "scan") {
+				SyncFilesScan();
+			}
+			else if(mode.ToLower() == "listen") {
+				SyncFilesSpy();
+			}
 		}
 
 		private static bool scheduled = false;
@@ -438,7 +442,7 @@ namespace GarreLix.FileManage.Shared.NAnt {
 						// Marks every record of this group as unseen. ProcessFile sets CheckIn
 						// back to 1 for each file it visits, so this must run before
 						// ProcessFolder.
-						UncheckFileInfo();
+						if(CurrentConfig.DBType.ToUpper() == "FIREBIRD") UncheckFileInfoFb(); else UncheckFileInfo();
 
 						Log("Processing configuration "
 							+ cfg_count + " of " + Configs.Items.Length + "...");
@@ -473,7 +477,7 @@ namespace GarreLix.FileManage.Shared.NAnt {
 							// after the walk belong to deleted source files, and their destination
 							// copies are removed.
 							if(!CurrentConfig.IncrementalBackup) {
-								RemoveUncheckedFileInfo();
+								if(CurrentConfig.DBType.ToUpper() == "FIREBIRD") RemoveUncheckedFileInfoFb(); else RemoveUncheckedFileInfo();
 							}
 						}
 						catch(Exception e) {
@@ -630,7 +634,7 @@ namespace GarreLix.FileManage.Shared.NAnt {
 					// the sign that it was a file. Without a record the path is treated as a
 					// directory.
 					if(IsFileRecord(e.FullPath)) {
-						DeleteFileInfo(e.FullPath, true);
+						if(CurrentConfig.DBType.ToUpper() == "FIREBIRD") DeleteFileInfoFb(e.FullPath, true); else DeleteFileInfo(e.FullPath, true);
 					}
 					else {
 						DestDeleteDirectory(e.FullPath);
@@ -681,8 +685,8 @@ namespace GarreLix.FileManage.Shared.NAnt {
 				if(!isdir) {
 					// The new record is written before the old one is removed, so a failure in
 					// between leaves an extra record rather than losing the entry.
-					SetUploadInfo(e.FullPath);
-					DeleteFileInfo(e.OldFullPath, false);
+					if(CurrentConfig.DBType.ToUpper() == "FIREBIRD") SetUploadInfoFb(e.FullPath); else SetUploadInfo(e.FullPath);
+					if(CurrentConfig.DBType.ToUpper() == "FIREBIRD") DeleteFileInfoFb(e.OldFullPath, false); else DeleteFileInfo(e.OldFullPath, false);
 				}
 			}
 			catch(Exception ext) {
@@ -692,7 +696,7 @@ namespace GarreLix.FileManage.Shared.NAnt {
 
 				// On failure the old record is kept marked as seen, so a later mirror cleanup does
 				// not delete its destination.
-				CheckInFileInfo(e.OldFullPath);
+				if(CurrentConfig.DBType.ToUpper() == "FIREBIRD") CheckInFileInfoFb(e.OldFullPath); else CheckInFileInfo(e.OldFullPath);
 			}
 		}
 
@@ -780,7 +784,7 @@ namespace GarreLix.FileManage.Shared.NAnt {
 				UploadFile(filepath);
 				// The record is written even when UploadFile returned early in dbsync mode. This
 				// is how dbsync rebuilds the records.
-				SetUploadInfo(filepath);
+				if(CurrentConfig.DBType.ToUpper() == "FIREBIRD") SetUploadInfoFb(filepath); else SetUploadInfo(filepath);
 				// The size is cast from ulong to uint and wraps for files of 4 GiB or more.
 				bytes_copied	+= (uint) GetFileSize(filepath);
 				return true;
@@ -789,7 +793,7 @@ namespace GarreLix.FileManage.Shared.NAnt {
 				System.Console.Out.Write('.');
 				// An unchanged file keeps its record marked as seen so the mirror cleanup leaves
 				// it alone.
-				CheckInFileInfo(filepath);
+				if(CurrentConfig.DBType.ToUpper() == "FIREBIRD") CheckInFileInfoFb(filepath); else CheckInFileInfo(filepath);
 			}
 			return false;
 		}
@@ -805,7 +809,7 @@ namespace GarreLix.FileManage.Shared.NAnt {
 				}
 			}
 			catch(Exception ext) {
-				CheckInFileInfo(filepath);
+				if(CurrentConfig.DBType.ToUpper() == "FIREBIRD") CheckInFileInfoFb(filepath); else CheckInFileInfo(filepath);
 				throw ext;
 			}
 		}
@@ -866,7 +870,44 @@ namespace GarreLix.FileManage.Shared.NAnt {
 					}
 				}
 				catch(Exception ext) {
-					CheckInFileInfo(filepath);
+					if(CurrentConfig.DBType.ToUpper() == "FIREBIRD") CheckInFileInfoFb(filepath); else CheckInFileInfo(filepath);
+					throw ext;
+				}
+			}
+		}
+
+		private static void DeleteFileInfoFb(string filepath, bool removeTarget) {
+			FbConnection conn = new FbConnection(ConnectionString);
+			FbCommand comm = new FbCommand();
+			comm.Connection = conn;
+			comm.CommandText = "Delete From FileInfo Where \"Path\"=@Path";
+			comm.Parameters.Add("@Path", FbDbType.VarChar, 350).Value = filepath;
+
+			try {
+				conn.Open();
+				comm.ExecuteNonQuery();
+
+			}
+			catch(Exception e) {
+				LogError(e.Message);
+				LogError(e.Source);
+				LogError(e.StackTrace);
+			}
+			finally {
+				conn.Close();
+			}
+
+			if(removeTarget) {
+				try {
+					if(CurrentConfig.TransferMode == Config.TransferModeEnum.Ftp) {
+						DeleteFile_Ftp(filepath);
+					}
+					else if(CurrentConfig.TransferMode == Config.TransferModeEnum.Windows) {
+						DeleteFile_Windows(filepath);
+					}
+				}
+				catch(Exception ext) {
+					CheckInFileInfoFb(filepath);
 					throw ext;
 				}
 			}
@@ -916,6 +957,44 @@ namespace GarreLix.FileManage.Shared.NAnt {
 			}
 		}
 
+		private static void RemoveUncheckedFileInfoFb() {
+			if(db_reload) return;
+			FbConnection conn = new FbConnection(ConnectionString);
+			FbCommand comm = new FbCommand();
+			comm.Connection = conn;
+
+			try {
+				conn.Open();
+				comm.CommandText = "Select \"Path\" From FileInfo Where \"Group\"=@Group ";
+				comm.CommandText += "And \"CheckIn\"=0";
+				comm.Parameters.Add("@Group", FbDbType.VarChar, 100).Value = CurrentConfig.Name;
+				FbDataReader dreader = comm.ExecuteReader();
+
+				while(dreader.Read()) {
+					string filepath = dreader["Path"].ToString();
+					if(CurrentConfig.TransferMode == Config.TransferModeEnum.Ftp) {
+						DeleteFile_Ftp(filepath);
+					}
+					else if(CurrentConfig.TransferMode == Config.TransferModeEnum.Windows) {
+						DeleteFile_Windows(filepath);
+					}
+				}
+				dreader.Close();
+				comm.Parameters.Clear();
+				comm.CommandText = "Delete From FileInfo Where \"CheckIn\"=0";
+				comm.ExecuteNonQuery();
+
+			}
+			catch(Exception e) {
+				LogError(e.Message);
+				LogError(e.Source);
+				LogError(e.StackTrace);
+			}
+			finally {
+				conn.Close();
+			}
+		}
+
 		/// <summary>
 		/// Maps a source path under the destination folder. For example, with SourceFolder C:\src
 		/// and DestinationFolder D:\dst\, C:\src\a\b.txt becomes D:\dst\a\b.txt, and dest_folder
@@ -929,7 +1008,8 @@ namespace GarreLix.FileManage.Shared.NAnt {
 			string destpath = CurrentConfig.DestinationFolder;
 			destpath = destpath.TrimEnd(new Char[]{'\\'});
 			destpath = destpath + "\\" + val;
-			dest_folder = destpath.Substring(0, destpath.LastIndexOf("\\"));
+			destpath = destpath.Replace('\\', Path.DirectorySeparatorChar);
+			dest_folder = destpath.Substring(0, destpath.LastIndexOf(Path.DirectorySeparatorChar));
 			return destpath;
 		}
 
@@ -982,7 +1062,7 @@ namespace GarreLix.FileManage.Shared.NAnt {
 				}
 				catch(IOException e) {
 					LogException(e);
-					CheckInFileInfo(filepath);
+					if(CurrentConfig.DBType.ToUpper() == "FIREBIRD") CheckInFileInfoFb(filepath); else CheckInFileInfo(filepath);
 				}
 			}
 			else {
@@ -1137,7 +1217,7 @@ namespace GarreLix.FileManage.Shared.NAnt {
 			string remotepath;
 			int startingPos = CurrentConfig.SourceFolder.Length;
 			remotepath = locPath.Substring(startingPos, locPath.Length - startingPos);
-			remotepath = remotepath.Trim(new Char[]{'\\'});
+			remotepath = remotepath.Trim(new Char[]{'\\', '/'});
 			remotepath = CurrentConfig.FtpFolder + "\\" + remotepath;
 			remotepath = remotepath.Replace("\\\\", "\\");
 			remotepath = remotepath.Replace('\\', '/');
