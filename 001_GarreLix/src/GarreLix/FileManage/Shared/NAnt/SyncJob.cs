@@ -559,10 +559,11 @@ namespace GarreLix.FileManage.Shared.NAnt {
 					NotifyFilters.LastWrite|
 					NotifyFilters.Size	;
 				watcher.Filter = "*";
-				watcher.Changed += new FileSystemEventHandler(OnChanged);
-				watcher.Created += new FileSystemEventHandler(OnChanged);
-				watcher.Deleted += new FileSystemEventHandler(OnChanged);
-				watcher.Renamed += new RenamedEventHandler(OnRenamed);
+				// The handlers share CurrentConfig and the FTP session, so they run one at a time.
+				watcher.Changed += delegate(object s, FileSystemEventArgs a) { lock(watchers) OnChanged(s, a); };
+				watcher.Created += delegate(object s, FileSystemEventArgs a) { lock(watchers) OnChanged(s, a); };
+				watcher.Deleted += delegate(object s, FileSystemEventArgs a) { lock(watchers) OnChanged(s, a); };
+				watcher.Renamed += delegate(object s, RenamedEventArgs a) { lock(watchers) OnRenamed(s, a); };
 
 				// Begin watching.
 				watcher.EnableRaisingEvents = true;
@@ -1599,10 +1600,11 @@ namespace GarreLix.FileManage.Shared.NAnt {
 			comm.Parameters.Add("@Group", FbDbType.VarChar, 100).Value = CurrentConfig.Name;
 			comm.Parameters.Add("@Path", FbDbType.VarChar, 350).Value = filepath;
 
-			comm.Parameters.Add("@LastUpload", FbDbType.TimeStamp).Value = System.IO.File.GetLastWriteTime(filepath);
-			comm.Parameters.Add("@Size" , FbDbType.Integer).Value  =  GetFileSize(filepath);
-			comm.Parameters.Add("@Group", FbDbType.VarChar, 100).Value = CurrentConfig.Name;
-			comm.Parameters.Add("@Path", FbDbType.VarChar, 350).Value = filepath;
+			// The provider refuses a parameter name twice: the insert's values take names of their own.
+			comm.Parameters.Add("@NewUpload", FbDbType.TimeStamp).Value = System.IO.File.GetLastWriteTime(filepath);
+			comm.Parameters.Add("@NewSize" , FbDbType.Integer).Value  =  GetFileSize(filepath);
+			comm.Parameters.Add("@NewGroup", FbDbType.VarChar, 100).Value = CurrentConfig.Name;
+			comm.Parameters.Add("@NewPath", FbDbType.VarChar, 350).Value = filepath;
 
 			try {
 				if(conn.State == ConnectionState.Closed)
