@@ -77,12 +77,15 @@ public class FtpClientTests
     }
 
     [Fact]
-    public void FilesAreRenamedAndDeleted()
+    public void FilesAreRenamedAndDeleted_AfterAMultiLineReply()
     {
         using (var ftp = new FtpServer())
         {
             ftp.Root.Write("old.txt", "x");
             Session session = Connect(ftp);
+            session.ControlChannel.FtpCommand("FEAT");
+            Assert.Equal(211, session.ControlChannel.LastResponse.Code);
+            Assert.Contains("\n SIZE", session.ControlChannel.LastResponse.Message);
 
             session.ControlChannel.Rename("/new.txt", "/old.txt");
             Assert.False(File.Exists(ftp.Root["old.txt"]));
