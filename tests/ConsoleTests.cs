@@ -24,6 +24,13 @@ public class ConsoleTests
             + "\" folder=\"/site\" username=\"user\" password=\"pass\" />") + "</configuration>";
     }
 
+    /// <summary>A copy's record is written from the source file after the copy ends: a change made
+    /// in between is taken as already sent, so the next change waits for that record.</summary>
+    static void Settle()
+    {
+        System.Threading.Thread.Sleep(1000);
+    }
+
     static void Touch(string file, string text)
     {
         File.WriteAllText(file, text);
@@ -114,7 +121,8 @@ public class ConsoleTests
             System.Threading.Thread.Sleep(1500);
 
             dir.Write("src/new.txt", "new");
-            Programs.WaitFor(() => File.Exists(dir["dst/new.txt"]), "created file");
+            Programs.WaitFor(() => File.Exists(dir["dst/new.txt"]) && File.ReadAllText(dir["dst/new.txt"]) == "new", "created file");
+            Settle();
             Touch(dir["src/new.txt"], "changed");
             Programs.WaitFor(() => File.ReadAllText(dir["dst/new.txt"]) == "changed", "changed file");
             File.Move(dir["src/new.txt"], dir["src/renamed.txt"]);
@@ -185,7 +193,8 @@ public class ConsoleTests
             System.Threading.Thread.Sleep(1500);
 
             dir.Write("src/a.txt", "a");
-            Programs.WaitFor(() => File.Exists(ftp.Root["site/a.txt"]), "created file");
+            Programs.WaitFor(() => File.Exists(ftp.Root["site/a.txt"]) && File.ReadAllText(ftp.Root["site/a.txt"]) == "a", "created file");
+            Settle();
             Touch(dir["src/a.txt"], "changed");
             Programs.WaitFor(() => File.ReadAllText(ftp.Root["site/a.txt"]) == "changed", "changed file");
             File.Move(dir["src/a.txt"], dir["src/b.txt"]);
