@@ -871,7 +871,7 @@ namespace GarreLix.FileManage.Shared.NAnt {
 					}
 				}
 				catch(Exception ext) {
-					if(CurrentConfig.DBType.ToUpper() == "FIREBIRD") CheckInFileInfoFb(filepath); else CheckInFileInfo(filepath);
+					CheckInFileInfo(filepath);
 					throw ext;
 				}
 			}
