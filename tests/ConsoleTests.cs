@@ -217,21 +217,9 @@ public class ConsoleTests
         using (var dir = new TempDir())
         {
             string conn = Records.CreateFirebird(dir);
-            dir.Write("src/a.txt", "a");
-            dir.Write("src/b.txt", "b");
             string job = Job(dir, Configuration("fb", "transferMode=\"windows\"", "sourceFolder=\"src\" destinationFolder=\"dst\"", "",
                 "dbType=\"firebird\" connectionString=\"" + conn + "\""));
-
-            Programs.Scan(dir.Path, job);
-            Assert.True(File.Exists(dir["dst/b.txt"]));
-            Assert.Equal("src/a.txt=1;src/b.txt=1;", Records.Firebird(conn, "fb"));
-
-            Assert.Contains("Total files copied: 0", Programs.Scan(dir.Path, job));
-
-            File.Delete(dir["src/b.txt"]);
-            Programs.Scan(dir.Path, job);
-            Assert.False(File.Exists(dir["dst/b.txt"]));
-            Assert.Equal("src/a.txt=1;", Records.Firebird(conn, "fb"));
+            Records.FirebirdScans(dir, conn, () => Programs.Scan(dir.Path, job));
         }
     }
 }

@@ -126,21 +126,9 @@ public class NAntTests
         using (var dir = new TempDir())
         {
             string conn = Records.CreateFirebird(dir);
-            dir.Write("src/a.txt", "a");
-            dir.Write("src/b.txt", "b");
             string scan = "<fileSync verb=\"scan\">" + Group("name=\"fb\"", "><local folder=\"dst\" />", "",
                 "dbType=\"FIREBIRD\"><dbConn server=\"127.0.0.1\" database=\"" + dir["filesync.fdb"] + "\" />") + "</fileSync>";
-
-            RunBuild(dir, scan);
-            Assert.True(File.Exists(dir["dst/b.txt"]));
-            Assert.Equal("src/a.txt=1;src/b.txt=1;", Records.Firebird(conn, "fb"));
-
-            Assert.Contains("Total files copied: 0", RunBuild(dir, scan));
-
-            File.Delete(dir["src/b.txt"]);
-            RunBuild(dir, scan);
-            Assert.False(File.Exists(dir["dst/b.txt"]));
-            Assert.Equal("src/a.txt=1;", Records.Firebird(conn, "fb"));
+            Records.FirebirdScans(dir, conn, () => RunBuild(dir, scan));
         }
     }
 

@@ -159,6 +159,26 @@ public static class Records
         }
     }
 
+    /// <summary>
+    /// Scans src/ of group "fb" into dst/ three times, through the given program: the files are
+    /// copied and recorded, then skipped, then a deleted file's copy and record are removed.
+    /// </summary>
+    public static void FirebirdScans(TempDir dir, string conn, Func<string> scan)
+    {
+        dir.Write("src/a.txt", "a");
+        dir.Write("src/b.txt", "b");
+        scan();
+        Assert.True(File.Exists(dir["dst/b.txt"]));
+        Assert.Equal("src/a.txt=1;src/b.txt=1;", Firebird(conn, "fb"));
+
+        Assert.Contains("Total files copied: 0", scan());
+
+        File.Delete(dir["src/b.txt"]);
+        scan();
+        Assert.False(File.Exists(dir["dst/b.txt"]));
+        Assert.Equal("src/a.txt=1;", Firebird(conn, "fb"));
+    }
+
     static string Read(System.Data.IDataReader reader)
     {
         var rows = new StringBuilder();
