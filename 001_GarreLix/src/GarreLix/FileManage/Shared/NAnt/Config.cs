@@ -112,9 +112,9 @@ namespace GarreLix.FileManage.Shared.NAnt
             {
 			    if ( Version.ToLower ( ) == "new" )
 			    {
-				    // Colons are replaced because they are not allowed in Windows folder names, so
-				    // 12:30:05 becomes 12_30_05.
-				    DestinationFolder += " (" + DateTime.UtcNow.ToString().Replace(":", "_") + " GMT)";
+				    // Underscores stand for the colons, which are not allowed in Windows folder names,
+				    // so 12:30:05 becomes 12_30_05; the date reads the same in every culture.
+				    DestinationFolder += " (" + DateTime.UtcNow.ToString("yyyy-MM-dd HH_mm_ss") + " GMT)";
 			    }
 			    else if ( Version.ToLower() == "ask" )
 			    {
@@ -132,7 +132,7 @@ namespace GarreLix.FileManage.Shared.NAnt
 				    }
 				    else
 				    {
-					    Version = DateTime.UtcNow.ToString ( ).Replace ( ":" , "_" ) ;
+					    Version = DateTime.UtcNow.ToString ( "yyyy-MM-dd HH_mm_ss" ) ;
 					    DestinationFolder = DestinationFolder + " (" + Version + " GMT)" ;
 				    }
 			    }
@@ -153,7 +153,7 @@ namespace GarreLix.FileManage.Shared.NAnt
 				    {
 					    // If versionDate cannot be parsed, the job falls back to a new version
 					    // stamped with the current UTC time.
-					    Version = DateTime.UtcNow.ToString ( ).Replace ( ":" , "_" ) ;
+					    Version = DateTime.UtcNow.ToString ( "yyyy-MM-dd HH_mm_ss" ) ;
 					    DestinationFolder = DestinationFolder + " (" + Version + " GMT)" ;
 				    }
                 }
@@ -184,9 +184,8 @@ namespace GarreLix.FileManage.Shared.NAnt
 			switch ( TransferMode )
 			{
 				case TransferModeEnum.Windows :
-					// DestinationFolder is never null here because AttributeValueIfNotNull returns
-					// "" for a missing attribute, so an empty destination passes this check.
-					if ( DestinationFolder == null )
+					// AttributeValueIfNotNull returns "" for a missing attribute.
+					if ( DestinationFolder == "" )
 					{
 						throw new BuildException ( "Windows destination settings incomplete/missing." ) ;
 					}
@@ -342,7 +341,7 @@ namespace GarreLix.FileManage.Shared.NAnt
 			// only cleared, so an empty list still reaches the picker.
 			if ( verList == null )
 				{
-					oldver = DateTime.UtcNow.ToString ( ).Replace ( ':' , '_' ) ;
+					oldver = DateTime.UtcNow.ToString ( "yyyy-MM-dd HH_mm_ss" ) ;
 					return true ;
 				}
 			verList.Sort ( ) ;
@@ -411,9 +410,9 @@ namespace GarreLix.FileManage.Shared.NAnt
 					try
 					{
 						// Entry 0, "new", becomes -1 after the decrement and selects a fresh UTC
-						// timestamp. A number above the list size makes verList[choose] throw.
+						// timestamp. A number above the list size asks again.
 						choose = int.Parse ( txt ) - 1 ;
-						finish = true ;
+						finish = choose < verList.Count ;
 					}
 					catch ( FormatException )
 					{
@@ -453,7 +452,7 @@ namespace GarreLix.FileManage.Shared.NAnt
 				}
 			}
 			
-			oldver = choose >= 0 ? ((VerItem)verList[choose]).version : DateTime.UtcNow.ToString ( ).Replace ( ':' , '_' ) ;
+			oldver = choose >= 0 ? ((VerItem)verList[choose]).version : DateTime.UtcNow.ToString ( "yyyy-MM-dd HH_mm_ss" ) ;
 			return true ;
 		}
 
