@@ -15,12 +15,10 @@ namespace GarreLix.FileManage.Shared.NAnt
         
 		public Configs ( string path )
 		{
-            // The reader is never closed here, so the file handle stays open until it is
-            // collected.
             XmlTextReader reader = new XmlTextReader ( path ) ;
 
 			XmlDocument xdoc = new XmlDocument ( ) ;
-            xdoc.Load ( reader ) ;
+            using ( reader ) xdoc.Load ( reader ) ;
             XmlNode configs = xdoc.SelectSingleNode ( "/configurations" ) ;
             
 			// When the attribute is absent this defaults to false, and a value that is not "true"
@@ -41,9 +39,8 @@ namespace GarreLix.FileManage.Shared.NAnt
 				config_list.Add ( config ) ;
 			}
 
-			// This closes standard output after all configurations are built, so console writes
-			// after this point produce no output.
-			System.Console.Out.Close ( ) ;
+			// Whatever the configurations printed (the version picker) is out before the job runs.
+			System.Console.Out.Flush ( ) ;
 
 			Items = (Config[])config_list.ToArray( typeof(Config) ) ;
         }
