@@ -44,7 +44,7 @@ namespace GarreLix.FileManage.Shared.NAnt
 
         public static bool IsValidMatchcode(string matchcode)
         {
-            return RxTest(matchcode, @"^[a-z_][a-z0-9_]*$", "s");
+            return matchcode != null && RxTest(matchcode, @"^[a-z_][a-z0-9_]*\z", "s");
         }
 
 
