@@ -152,9 +152,8 @@ namespace GarreLix.FileManage.Shared.NAnt {
 				}
 				tTrigger = percentComplete;
 			}
-			// Anything above 99 percent counts as finished, so the line ends even if the last
-			// callback never reports the exact total.
-			if(args.TotalBytesTransfered == args.TotalBytes || percentComplete > 99) {
+			// The line ends with the transfer; an unknown total (0) ends it at every callback.
+			if(args.TotalBytesTransfered >= args.TotalBytes) {
 				System.Console.WriteLine();
 				tTrigger = 0.0;
 			}
@@ -434,6 +433,7 @@ namespace GarreLix.FileManage.Shared.NAnt {
 					foreach(Config cfg_itm in SyncJob.Configs.Items) {
 						cfg_count ++;
 						CurrentConfig = cfg_itm;
+						Ftp = null;
 						if(!CurrentConfig.Active) {
 							Log("Skipping inactive configuration (configuration "
 								+ cfg_count + " of " + Configs.Items.Length + ").");
@@ -580,7 +580,7 @@ namespace GarreLix.FileManage.Shared.NAnt {
 		/// <summary>
 		/// Picks the configuration whose SourceFolder is the longest substring of the path. For
 		/// example, C:\src\web\a.txt matches C:\src\web rather than C:\src. CurrentConfig becomes
-		/// null when nothing matches.
+		/// null when nothing matches. Another configuration drops the FTP session of the last one.
 		/// </summary>
 		private	static void GetCurrentConfig(string fullpath) {
 			int index	=	-1;
@@ -596,6 +596,7 @@ namespace GarreLix.FileManage.Shared.NAnt {
 				CurrentConfig  =  null;
 				return;
 			}
+			if(CurrentConfig != Configs.Items[index]) Ftp = null;
 			CurrentConfig  = Configs.Items[index];
 		}
 
@@ -616,6 +617,7 @@ namespace GarreLix.FileManage.Shared.NAnt {
 					Log("!!Directory: "	+ e.FullPath + " " + e.ChangeType);
 
 					if(WatcherChangeTypes.Created == e.ChangeType) {
+						GetCurrentConfig(e.FullPath);
 						DestCreateDirectory(e.FullPath);
 					}
 					return;
@@ -941,10 +943,8 @@ namespace GarreLix.FileManage.Shared.NAnt {
 					}
 				}
 				dreader.Close();
-				// OLE DB parameters are positional, so the old @Group value is cleared before the
-				// statement without placeholders runs.
-				comm.Parameters.Clear();
-				comm.CommandText = "Delete From FileInfo Where CheckIn=0";
+				// The @Group parameter stays for the delete, which takes the same group.
+				comm.CommandText = "Delete From FileInfo Where [Group]=? And CheckIn=0";
 				comm.ExecuteNonQuery();
 
 			}
@@ -981,8 +981,7 @@ namespace GarreLix.FileManage.Shared.NAnt {
 					}
 				}
 				dreader.Close();
-				comm.Parameters.Clear();
-				comm.CommandText = "Delete From FileInfo Where \"CheckIn\"=0";
+				comm.CommandText = "Delete From FileInfo Where \"Group\"=@Group And \"CheckIn\"=0";
 				comm.ExecuteNonQuery();
 
 			}
@@ -1054,7 +1053,8 @@ namespace GarreLix.FileManage.Shared.NAnt {
 			}
 
 			// The plain copy is used unless GenDifference is set with Windows transfer and an
-			// MSSQL database. An IO error is logged and the record is kept as seen.
+			// MSSQL database. An IO error is logged, the record kept as seen and the error passed
+			// on, so the file is not recorded as sent.
 			if((!CurrentConfig.GenDifference)
 				|| (CurrentConfig.TransferMode != Config.TransferModeEnum.Windows)
 				|| (CurrentConfig.DBType.ToUpper() != "MSSQL")) {
@@ -1064,6 +1064,7 @@ namespace GarreLix.FileManage.Shared.NAnt {
 				catch(IOException e) {
 					LogException(e);
 					if(CurrentConfig.DBType.ToUpper() == "FIREBIRD") CheckInFileInfoFb(filepath); else CheckInFileInfo(filepath);
+					throw;
 				}
 			}
 			else {
