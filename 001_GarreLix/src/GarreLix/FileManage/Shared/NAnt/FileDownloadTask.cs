@@ -18,7 +18,7 @@ namespace GarreLix.FileManage.Shared.NAnt
         #region Static
         /// <summary>
         /// Both fields are static, so every instance of this task in the process shares one session
-        /// and one directory cache.
+        /// and one directory cache; currAcct, the session's account, is static with them.
         /// </summary>
         private static Session Ftp_ = null;
         private static Hashtable DirTable = new Hashtable();
@@ -26,7 +26,7 @@ namespace GarreLix.FileManage.Shared.NAnt
 
         #region Members
         double r0 = 0;
-        FtpAccountElement currAcct = null;
+        static FtpAccountElement currAcct = null;
         private FtpFileEventHandler _delProgress;
         private string _outdir;
         private SourceFileElement[] _srcs;
@@ -54,9 +54,9 @@ namespace GarreLix.FileManage.Shared.NAnt
                 }
                 r0 = p;
             }
-            // Past 99 percent the line is ended and r0 reset, so the next file prints its own
-            // header.
-            if (args.TotalBytesTransfered == args.TotalBytes || p > 99.0)
+            // At the end of the transfer the line is ended and r0 reset, so the next file prints
+            // its own header. An unknown total (0) ends it at every callback.
+            if (args.TotalBytesTransfered >= args.TotalBytes)
             {
                 Console.WriteLine();
                 r0 = 0;
