@@ -298,7 +298,7 @@ namespace GarreLix.FileManage.Shared.NAnt
                 case LogLevel.Debug: tlev = Level.Debug; break;
                 default: return;
             }
-            this.Log(tlev, msg, this.Location);
+            this.Log(tlev, msg);
         }
 
         /// <summary>
@@ -311,11 +311,16 @@ namespace GarreLix.FileManage.Shared.NAnt
             LogHandler h = new LogHandler(OnLog);
             SyncJob.Init(); 
             GetConfig();
-            // The handler is not removed if Execute throws, so it remains attached to the static
-            // Logger.
+            // The handler is removed even if Execute throws, so it does not stay on the static Logger.
             SyncJob.Logger += h;
-            SyncJob.Execute();
-            SyncJob.Logger -= h;
+            try
+            {
+                SyncJob.Execute();
+            }
+            finally
+            {
+                SyncJob.Logger -= h;
+            }
         }
     }
 }
