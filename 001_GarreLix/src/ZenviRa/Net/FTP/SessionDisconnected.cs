@@ -52,9 +52,10 @@ namespace ZenviRa.Net.FTP
                 m_host.State=new SessionConnected(m_host,c);
                 ((SessionConnected)m_host.State).InitRootDirectory();
             } catch {
-                // Any failure after the channel opened closes it. The bare throw keeps the
-                // original exception and stack.
+                // Any failure after the channel opened closes it, and the host is disconnected
+                // again. The bare throw keeps the original exception and stack.
                 c.Close();
+                m_host.State=this;
                 throw;
             }
         }
