@@ -78,11 +78,12 @@ public class ConsoleTests
     }
 
     [Fact]
-    public void IncrementalBackup_CopiesOnlyChangedFilesIntoTheVersionFolder()
+    public void IncrementalBackup_CopiesOnlyChangedFilesIntoTheVersionFolder_AndKeepsItsRecordsBesideAMirror()
     {
         using (var dir = new TempDir())
         {
             dir.Write("src/a.txt", "a");
+            dir.Write("mirror/m.txt", "m");
             string settings = "transferMode=\"windows\" incrementalBackup=\"true\"";
             Programs.Scan(dir.Path, Job(dir, Configuration("inc", settings, "sourceFolder=\"src\" destinationFolder=\"dst\" versionDate=\"new\"")));
             string[] versions = Directory.GetDirectories(dir.Path, "dst (*");
@@ -91,8 +92,23 @@ public class ConsoleTests
             Assert.True(File.Exists(Path.Combine(versions[0], "a.txt")));
 
             dir.Write("src/b.txt", "b");
-            Programs.Scan(dir.Path, Job(dir, Configuration("inc", settings, "sourceFolder=\"src\" destinationFolder=\"dst\" versionDate=\" 2024-01-02   10:00:00\"")));
+            File.Delete(dir["src/a.txt"]);
+            Programs.Scan(dir.Path, Job(dir, Configuration("inc", settings, "sourceFolder=\"src\" destinationFolder=\"dst\" versionDate=\" 2024-01-02   10:00:00\""),
+                Configuration("mirror", "transferMode=\"windows\"", "sourceFolder=\"mirror\" destinationFolder=\"mirrored\"")));
             Assert.Equal(new[] { dir["dst (2024-01-02 10_00_00 GMT)/b.txt"] }, Directory.GetFiles(dir["dst (2024-01-02 10_00_00 GMT)"]));
+            Assert.Equal("src/a.txt=0;src/b.txt=1;", Records.Sqlite(dir["fileinfo.db"], "inc"));
+
+            // The picker lists the versions beside a drive-letter path: here a folder of that name,
+            // made by mkdir, as MONO_IOMAP in this process would split it at the backslashes.
+            dir.Write("src/c.txt", "c");
+            System.Diagnostics.Process.Start("mkdir", "-p \"" + dir["C:\\bak\\/dst (2020-01-02 03_04_05 GMT)"] + "\"").WaitForExit();
+            Job(dir, Configuration("inc", settings, "sourceFolder=\"src\" destinationFolder=\"C:\\bak\\dst\" versionDate=\"ask\""));
+            var process = Programs.Start(Programs.FileSync, "-f job -m scan -s yes", dir.Path);
+            process.StandardInput.Write("5\n1\n");
+            Assert.True(process.WaitForExit(120000));
+            process.WaitForExit();
+            Assert.Equal(2, Regex.Matches(Programs.Output(process), "Select a number").Count);
+            Assert.True(File.Exists(dir["C:/bak/dst (2020-01-02 03_04_05 GMT)/c.txt"]));
         }
     }
 
@@ -114,7 +130,9 @@ public class ConsoleTests
         using (var dir = new TempDir())
         {
             dir.Write("src/old.txt", "old");
-            string job = Job(dir, Configuration("watch", "transferMode=\"windows\"", "sourceFolder=\"" + dir["src"] + "\" destinationFolder=\"dst\""));
+            Directory.CreateDirectory(dir["other"]);
+            string job = Job(dir, Configuration("watch", "transferMode=\"windows\"", "sourceFolder=\"" + dir["src"] + "\" destinationFolder=\"dst\""),
+                Configuration("other", "transferMode=\"windows\"", "sourceFolder=\"" + dir["other"] + "\" destinationFolder=\"dst2\""));
             Programs.Scan(dir.Path, job);
             var process = Programs.Start(Programs.FileSync, "-f job -m listen", dir.Path);
             Programs.WaitFor(() => Programs.Output(process).Contains("Press <RETURN>"), "listen did not start");
@@ -131,6 +149,8 @@ public class ConsoleTests
             Programs.WaitFor(() => !File.Exists(dir["dst/old.txt"]), "deleted file");
             Directory.CreateDirectory(dir["src/folder"]);
             Programs.WaitFor(() => Directory.Exists(dir["dst/folder"]), "created folder");
+            Directory.CreateDirectory(dir["other/folder2"]);
+            Programs.WaitFor(() => Directory.Exists(dir["dst2/folder2"]), "created folder of the other configuration");
 
             process.StandardInput.WriteLine();
             Assert.True(process.WaitForExit(20000), "RETURN did not end listen");
@@ -158,18 +178,22 @@ public class ConsoleTests
     }
 
     [Fact]
-    public void FtpJob_ScanUploadsIntoTheFolder_SkipsUnchanged_DeletesRemoved()
+    public void FtpJob_ScanUploadsIntoTheFolder_SkipsUnchanged_DeletesRemoved_EachConfigurationToItsServer()
     {
         using (var ftp = new FtpServer())
+        using (var ftp2 = new FtpServer())
         using (var dir = new TempDir())
         {
             dir.Write("src/a.txt", "a");
             dir.Write("src/sub/b.txt", "b");
-            string job = Job(dir, Configuration("ftp", "transferMode=\"ftp\"", "sourceFolder=\"" + dir["src"] + "\"", ftpPort: ftp.Port.ToString()));
+            dir.Write("other/c.txt", "c");
+            string job = Job(dir, Configuration("ftp", "transferMode=\"ftp\"", "sourceFolder=\"" + dir["src"] + "\"", ftpPort: ftp.Port.ToString()),
+                Configuration("ftp2", "transferMode=\"ftp\"", "sourceFolder=\"" + dir["other"] + "\"", ftpPort: ftp2.Port.ToString()));
 
             Programs.Scan(dir.Path, job);
             Assert.Equal("b", File.ReadAllText(ftp.Root["site/sub/b.txt"]));
             Assert.Equal("a", File.ReadAllText(ftp.Root["site/a.txt"]));
+            Assert.Equal("c", File.ReadAllText(ftp2.Root["site/c.txt"]));
 
             Assert.Contains("Total files copied: 0", Programs.Scan(dir.Path, job));
 
@@ -181,13 +205,16 @@ public class ConsoleTests
     }
 
     [Fact]
-    public void FtpJob_ListenMirrorsFilesAndFolders()
+    public void FtpJob_ListenMirrorsFilesAndFolders_EachConfigurationToItsServer()
     {
         using (var ftp = new FtpServer())
+        using (var ftp2 = new FtpServer())
         using (var dir = new TempDir())
         {
             Directory.CreateDirectory(dir["src"]);
-            string job = Job(dir, Configuration("ftpwatch", "transferMode=\"ftp\"", "sourceFolder=\"" + dir["src"] + "\"", ftpPort: ftp.Port.ToString()));
+            Directory.CreateDirectory(dir["other"]);
+            string job = Job(dir, Configuration("ftpwatch", "transferMode=\"ftp\"", "sourceFolder=\"" + dir["src"] + "\"", ftpPort: ftp.Port.ToString()),
+                Configuration("ftpwatch2", "transferMode=\"ftp\"", "sourceFolder=\"" + dir["other"] + "\"", ftpPort: ftp2.Port.ToString()));
             var process = Programs.Start(Programs.FileSync, "-f " + job + " -m listen", dir.Path);
             Programs.WaitFor(() => Programs.Output(process).Contains("Press <RETURN>"), "listen did not start");
             System.Threading.Thread.Sleep(1500);
@@ -205,6 +232,8 @@ public class ConsoleTests
             Programs.WaitFor(() => Directory.Exists(ftp.Root["site/folder"]), "created folder");
             Directory.Delete(dir["src/folder"]);
             Programs.WaitFor(() => !Directory.Exists(ftp.Root["site/folder"]), "deleted folder");
+            dir.Write("other/c.txt", "c");
+            Programs.WaitFor(() => File.Exists(ftp2.Root["site/c.txt"]) && File.ReadAllText(ftp2.Root["site/c.txt"]) == "c", "file of the other configuration");
 
             process.StandardInput.WriteLine();
             Assert.True(process.WaitForExit(20000), "RETURN did not end listen");

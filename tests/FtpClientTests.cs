@@ -1,5 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using ZenviRa.Net.FTP;
 using Xunit;
 
@@ -22,6 +25,34 @@ public class FtpClientTests
             Assert.Equal("Failed to login.", e.Message);
             Assert.Equal(530, e.ResponseCode);
         }
+    }
+
+    [Fact]
+    public void ALoginWhoseRootCannotBeReadLeavesTheSessionDisconnected()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var server = new Thread(() =>
+        {
+            using (TcpClient client = listener.AcceptTcpClient())
+            {
+                var reader = new StreamReader(client.GetStream());
+                var writer = new StreamWriter(client.GetStream()) { NewLine = "\r\n", AutoFlush = true };
+                writer.WriteLine("220 ready");
+                foreach (string reply in new[] { "331 password", "230 logged in", "550 not allowed" })
+                {
+                    reader.ReadLine();
+                    writer.WriteLine(reply);
+                }
+                reader.ReadLine();
+            }
+        });
+        server.Start();
+        var session = new Session { Server = "127.0.0.1", Port = ((IPEndPoint)listener.LocalEndpoint).Port };
+        Assert.Equal(550, Assert.Throws<FtpException>(() => session.Connect("user", "pass")).ResponseCode);
+        Assert.False(session.IsConnected);
+        server.Join();
+        listener.Stop();
     }
 
     [Fact]

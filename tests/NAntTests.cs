@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using GarreLix.FileManage.Shared.NAnt;
@@ -89,18 +90,37 @@ public class NAntTests
             Records.CreateSqlite(dir["fileinfo.db"]);
             dir.Write("src/a.txt", "a");
             dir.Write("src/sub/b.txt", "b");
+            dir.Write("src/{c}.txt", "c");
             string scan = "<target name=\"main\"><fileSync verb=\"scan\">" + Group("name=\"local\"", "><local folder=\"dst\" />")
                 + Group("name=\"versioned\"", " version=\"2024-01-02 10:00:00\" versionPath=\"append\"><local folder=\"ver\" />") + "</fileSync></target>";
 
             RunBuild(dir, scan);
             Assert.Equal("b", File.ReadAllText(dir["dst/sub/b.txt"]));
-            Assert.Equal("src/a.txt=1;src/sub/b.txt=1;", Records.Sqlite(dir["fileinfo.db"], "local"));
+            Assert.Equal("c", File.ReadAllText(dir["dst/{c}.txt"]));
+            Assert.Equal("src/a.txt=1;src/sub/b.txt=1;src/{c}.txt=1;", Records.Sqlite(dir["fileinfo.db"], "local"));
             Assert.True(File.Exists(dir["ver (2024-01-02 10_00_00 GMT)/sub/b.txt"]));
 
             Assert.Contains("Total files copied: 0", RunBuild(dir, scan));
 
+            // A copy that fails (the destination held open) is not recorded as sent: the next scan copies it.
+            File.WriteAllText(dir["src/a.txt"], "changed");
+            File.SetLastWriteTime(dir["src/a.txt"], DateTime.Now.AddMinutes(1));
+            string cwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = dir.Path;
+            try
+            {
+                using (new FileStream(dir["dst/a.txt"], FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                    new Project(Build(dir, scan)).Run();
+            }
+            finally
+            {
+                Environment.CurrentDirectory = cwd;
+            }
+            RunBuild(dir, scan);
+            Assert.Equal("changed", File.ReadAllText(dir["dst/a.txt"]));
+
             RunBuild(dir, "<fileSync verb=\"dbsync\">" + Group("name=\"dbonly\"", "><local folder=\"dbdst\" />") + "</fileSync>");
-            Assert.Equal("src/a.txt=1;src/sub/b.txt=1;", Records.Sqlite(dir["fileinfo.db"], "dbonly"));
+            Assert.Equal("src/a.txt=1;src/sub/b.txt=1;src/{c}.txt=1;", Records.Sqlite(dir["fileinfo.db"], "dbonly"));
             Assert.False(Directory.Exists(dir["dbdst"]));
         }
     }
@@ -133,18 +153,22 @@ public class NAntTests
     }
 
     [Fact]
-    public void Downloader_FetchesEachSourceUnderOutdir_FailsOnAMissingPath()
+    public void Downloader_FetchesEachSourceUnderOutdir_FromItsServer_FailsOnAMissingPath()
     {
         using (var ftp = new FtpServer())
+        using (var ftp2 = new FtpServer())
         using (var dir = new TempDir())
         {
             ftp.Root.Write("pub/site/a.txt", "a");
             ftp.Root.Write("pub/site/deep/er/b.bin", "\u0001\u0002bytes");
+            ftp2.Root.Write("pub/site/a.txt", "other");
             string account = "<ftp folder=\"site\"><account domain=\"127.0.0.1\" port=\"" + ftp.Port + "\" baseFolder=\"/pub\" user=\"user\" password=\"pass\" /></ftp>";
 
-            RunBuild(dir, "<downloader outdir=\"out\"><source path=\"a.txt\">" + account + "</source><source path=\"deep\\er\\b.bin\">" + account + "</source></downloader>");
+            RunBuild(dir, "<downloader outdir=\"out\"><source path=\"a.txt\">" + account + "</source><source path=\"deep\\er\\b.bin\">" + account + "</source></downloader>"
+                + "<downloader outdir=\"out2\"><source path=\"a.txt\">" + account.Replace(ftp.Port.ToString(), ftp2.Port.ToString()) + "</source></downloader>");
             Assert.Equal("a", File.ReadAllText(dir["out/a.txt"]));
             Assert.Equal(File.ReadAllBytes(ftp.Root["pub/site/deep/er/b.bin"]), File.ReadAllBytes(dir["out/deep/er/b.bin"]));
+            Assert.Equal("other", File.ReadAllText(dir["out2/a.txt"]));
 
             string failed = RunBuild(dir, "<downloader outdir=\"out\"><source path=\"missing.txt\">" + account + "</source></downloader>", 1);
             Assert.Contains("550", failed);

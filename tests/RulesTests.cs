@@ -47,6 +47,7 @@ public class RulesTests
         Assert.Equal("abc_1", StringHelper.GenerateMatchcode("abc_1", "ignored"));
         Assert.Equal("max_m_ller", StringHelper.GenerateMatchcode("Not valid", " Max Müller "));
         Assert.Equal("_abc", StringHelper.GenerateMatchcode("", "1abc"));
+        Assert.Equal("max", StringHelper.GenerateMatchcode(null, "Max"));
 
         Assert.True(StringHelper.IsEMail(" a.b@c.de "));
         Assert.False(StringHelper.IsEMail("a@b"));
@@ -110,5 +111,24 @@ public class RulesTests
         Assert.Matches(@"^/bak/dst \(.+ GMT\)$", ask.DestinationFolder);
         Config bad = Load("dbType=\"access\" transferMode=\"windows\" incrementalBackup=\"true\"", "sourceFolder=\"src\" destinationFolder=\"dst\" versionDate=\"not a date\"");
         Assert.NotEqual("not a date", bad.Version);
+
+        // Loading a job file leaves the console open for the job's output.
+        System.IO.TextWriter console = Console.Out;
+        var output = new System.IO.StringWriter();
+        using (var dir = new TempDir())
+        {
+            Console.SetOut(output);
+            try
+            {
+                var job = new Configs(dir.Write("job.syncjob", "<configurations><configuration><settings active=\"true\" name=\"n\" forceUpload=\"false\" dbType=\"access\" "
+                    + "refresh_interval=\"1\" transferMode=\"windows\" /><fileSettings recurseFolders=\"true\" sourceFolder=\"src\" destinationFolder=\"dst\" /></configuration></configurations>"));
+                Console.WriteLine("after " + job.Items.Length);
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+        }
+        Assert.Contains("after 1", output.ToString());
     }
 }

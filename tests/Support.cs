@@ -32,7 +32,7 @@ public sealed class TempDir : IDisposable
     public void Dispose() { try { Directory.Delete(Path, true); } catch (IOException) { } }
 }
 
-/// <summary>Runs the programs as their users do: mono, MONO_IOMAP=all, dates read yyyy-MM-dd.</summary>
+/// <summary>Runs the programs as their users do: mono, MONO_IOMAP=all, a culture whose dates have slashes.</summary>
 public static class Programs
 {
     static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
@@ -47,7 +47,7 @@ public static class Programs
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
         };
         info.EnvironmentVariables["MONO_IOMAP"] = "all";
-        info.EnvironmentVariables["LANG"] = "sv_SE.UTF-8";
+        info.EnvironmentVariables["LANG"] = "en_US.UTF-8";
         var process = new Process { StartInfo = info };
         var output = new StringBuilder();
         DataReceivedEventHandler collect = (s, e) => { lock (output) output.AppendLine(e.Data); };
