@@ -25,7 +25,7 @@ namespace GarreLix.FileManage.Shared.NAnt
         #endregion
 
         #region Members
-        double r0 = 0;
+        double lastPercent = 0;
         static FtpAccountElement currAcct = null;
         private FtpFileEventHandler _delProgress;
         private string _outdir;
@@ -37,29 +37,29 @@ namespace GarreLix.FileManage.Shared.NAnt
         {
             // This is the percentage done. For example, 512 of 2048 bytes gives 25.0.
             double p = (100.0 * ((double)args.TotalBytesTransfered)) / args.TotalBytes;
-            // r0 == 0 marks a new transfer. The tiny bump prints the header once without counting
-            // as progress.
-            if (r0 == 0)
+            // lastPercent == 0 marks a new transfer. The tiny bump prints the header once without
+            // counting as progress.
+            if (lastPercent == 0)
             {
                 Console.Write("Total: " + args.TotalBytes + " bytes -> ");
-                r0 += 0.00001;
+                lastPercent += 0.00001;
             }
             // Dots are only drawn once progress moves more than 2 points past the last mark. Each
             // dot stands for 2 percent; going from 0.00001 to 10.0 prints 5 dots.
-            if (p - r0 > 2.0)
+            if (p - lastPercent > 2.0)
             {
-                for (var i = r0; i < p; i += 2.0)
+                for (var i = lastPercent; i < p; i += 2.0)
                 {
                     Console.Write('.');
                 }
-                r0 = p;
+                lastPercent = p;
             }
-            // At the end of the transfer the line is ended and r0 reset, so the next file prints
-            // its own header. An unknown total (0) ends it at every callback.
+            // At the end of the transfer the line is ended and lastPercent reset, so the next file
+            // prints its own header. An unknown total (0) ends it at every callback.
             if (args.TotalBytesTransfered >= args.TotalBytes)
             {
                 Console.WriteLine();
-                r0 = 0;
+                lastPercent = 0;
             }
         }
         #endregion
@@ -81,12 +81,12 @@ namespace GarreLix.FileManage.Shared.NAnt
                         _delProgress = new FtpFileEventHandler(OnProgress);
                     }
                     Ftp.FileTransferProgress += _delProgress;
-                    String ps =  "";
+                    String port =  "";
                     if (Ftp.Port!=21)
                     {
-                        ps = ":" + Ftp.Port.ToString();
+                        port = ":" + Ftp.Port.ToString();
                     }
-                    Log(Level.Info, "Connecting to FTP server... Server=" + Ftp.Server + ps);
+                    Log(Level.Info, "Connecting to FTP server... Server=" + Ftp.Server + port);
                     Ftp.Connect(currAcct.User, currAcct.Password);
                     string s1 = Ftp.CurrentDirectory.FullName;
                     string s2 = currAcct.BaseDir;

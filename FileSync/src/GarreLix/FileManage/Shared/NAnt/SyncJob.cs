@@ -131,31 +131,31 @@ namespace GarreLix.FileManage.Shared.NAnt {
 		/// Holds the last percentage printed. Zero means no header has been written yet for the
 		/// current file.
 		/// </summary>
-		private static double		tTrigger = 0;
+		private static double		lastPercent = 0;
 
 		/// <summary>
 		/// Prints one dot per 2 percent of progress. At 0, 1 and 5 percent it prints the header and
-		/// then three dots (t = 0.00001, 2.00001, 4.00001), and tTrigger becomes 5. The state is
+		/// then three dots (t = 0.00001, 2.00001, 4.00001), and lastPercent becomes 5. The state is
 		/// reset when the transfer ends.
 		/// </summary>
 		private static void OnProgress(object sender, ZenviRa.Net.FTP.IFtpFileTransferArgs args) {
 			double percentComplete = (double) (100 * ((double)args.TotalBytesTransfered / (double)args.TotalBytes));
-			if(tTrigger == 0) {
+			if(lastPercent == 0) {
 				System.Console.Write("Total: " + args.TotalBytes + " bytes -> ");
 				// A tiny offset marks the header as written while still counting as roughly 0
 				// percent.
-				tTrigger += 0.00001;
+				lastPercent += 0.00001;
 			}
-			if((percentComplete - tTrigger) > 2.0) {
-				for(double t  = tTrigger; t < percentComplete; t+= 2) {
+			if((percentComplete - lastPercent) > 2.0) {
+				for(double t  = lastPercent; t < percentComplete; t+= 2) {
 					System.Console.Write('.');
 				}
-				tTrigger = percentComplete;
+				lastPercent = percentComplete;
 			}
 			// The line ends with the transfer; an unknown total (0) ends it at every callback.
 			if(args.TotalBytesTransfered >= args.TotalBytes) {
 				System.Console.WriteLine();
-				tTrigger = 0.0;
+				lastPercent = 0.0;
 			}
 		}
 		#endregion
@@ -286,9 +286,9 @@ namespace GarreLix.FileManage.Shared.NAnt {
 				// extension).
 				if (!File.Exists(config_path)) {
 					if(!File.Exists(config_path + SyncJob.JobFileExtension)) {
-						string temp = cla[0];
-						if(temp.IndexOf('\\') != -1) {
-							string path = temp.Substring(0, temp.LastIndexOf('\\'));
+						string exePath = cla[0];
+						if(exePath.IndexOf('\\') != -1) {
+							string path = exePath.Substring(0, exePath.LastIndexOf('\\'));
 							config_path = path + "\\" + config_path;
 						}
 						if(!File.Exists(config_path)) {
@@ -713,10 +713,10 @@ namespace GarreLix.FileManage.Shared.NAnt {
 			string[] folders = System.IO.Directory.GetDirectories(base_folder);
 			// This is the folder relative to SourceFolder, used only for the console prefix. The
 			// root shows as "\".
-			string cfg = base_folder.Substring(CurrentConfig.SourceFolder.Length, base_folder.Length - CurrentConfig.SourceFolder.Length);
-			if(cfg == "")
-				cfg = "\\";
-			System.Console.Out.Write(cfg + ":>");
+			string relFolder = base_folder.Substring(CurrentConfig.SourceFolder.Length, base_folder.Length - CurrentConfig.SourceFolder.Length);
+			if(relFolder == "")
+				relFolder = "\\";
+			System.Console.Out.Write(relFolder + ":>");
 			foreach(string file in files) {
 				bool uploaded = ProcessFile(file, ref bytes_copied, false);
 				if(uploaded)
@@ -1360,9 +1360,9 @@ namespace GarreLix.FileManage.Shared.NAnt {
 		/// </summary>
 		private static bool CheckIncludeExclude(string filepath) {
 
-			string copyOfFile = filepath.ToLower();
+			string lowerPath = filepath.ToLower();
 			foreach(string exclude in CurrentConfig.Excludes) {
-				if(copyOfFile.IndexOf(exclude.ToLower()) != -1)
+				if(lowerPath.IndexOf(exclude.ToLower()) != -1)
 					return false;
 			}
 			foreach(ConfigInExItem itm in CurrentConfig.ExcludeItems) {
@@ -1373,7 +1373,7 @@ namespace GarreLix.FileManage.Shared.NAnt {
 				|| CurrentConfig.IncludeItems.Length > 0)) {
 				bool found = false;
 				foreach(string include in CurrentConfig.Includes) {
-					if(copyOfFile.IndexOf(include.ToLower()) != -1) {
+					if(lowerPath.IndexOf(include.ToLower()) != -1) {
 						found = true;
 						break;
 					}
