@@ -180,7 +180,7 @@ namespace GarreLix.FileManage.Shared.NAnt
         [TokenAttribute("forceUpload", "", vType = ValueType.Boolean, Description = "Whether or not to force transfer. The default is false.")]
         public bool ForceUpload { set { _forceUpload = value; } get { return _forceUpload; } }
 
-        #region Memebers
+        #region Members
         ConnStrElement _connectionStr;
         bool _forceUpload = false;
         bool _active = true;

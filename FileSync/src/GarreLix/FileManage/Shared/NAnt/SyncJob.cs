@@ -24,7 +24,7 @@ namespace GarreLix.FileManage.Shared.NAnt {
 
 	#endregion
 
-	#region SyncFiles class
+	#region SyncJob class
 	/// <summary>
 	/// Runs one or more sync configurations from a *.syncjob file, in one of three modes: scan,
 	/// dbsync or listen. All state is static, so a single job runs per process.
@@ -160,7 +160,7 @@ namespace GarreLix.FileManage.Shared.NAnt {
 		}
 		#endregion
 
-		#region Auxilery Functions
+		#region Auxiliary Functions
 		/// <summary>
 		/// A connection string from the current configuration wins. Otherwise the app setting is
 		/// used, prefixed with the OLE DB provider from the configuration. An empty string results
