@@ -36,7 +36,7 @@ namespace GarreLix.FileManage.Shared.NAnt
         private void OnProgress(object sender, IFtpFileTransferArgs args)
         {
             // This is the percentage done. For example, 512 of 2048 bytes gives 25.0.
-            double p = (100.0 * ((double)args.TotalBytesTransfered)) / args.TotalBytes;
+            double p = 100.0 * args.TotalBytesTransfered / args.TotalBytes;
             // lastPercent == 0 marks a new transfer. The tiny bump prints the header once without
             // counting as progress.
             if (lastPercent == 0)
@@ -88,11 +88,9 @@ namespace GarreLix.FileManage.Shared.NAnt
                     }
                     Log(Level.Info, "Connecting to FTP server... Server=" + Ftp.Server + port);
                     Ftp.Connect(currAcct.User, currAcct.Password);
-                    string s1 = Ftp.CurrentDirectory.FullName;
-                    string s2 = currAcct.BaseDir;
                     // Both sides are compared with a single trailing slash: "/pub" and "/pub/"
                     // both become "/pub/". CWD is only sent when they differ.
-                    if (s1 != s2.TrimEnd(new char[] { '/' }) + "/")
+                    if (Ftp.CurrentDirectory.FullName != currAcct.BaseDir.TrimEnd(new char[] { '/' }) + "/")
                     {
                         Ftp.ControlChannel.CWD(currAcct.BaseDir);
                     }

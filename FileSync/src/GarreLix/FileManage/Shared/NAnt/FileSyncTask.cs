@@ -206,8 +206,7 @@ namespace GarreLix.FileManage.Shared.NAnt
                     // semicolons, and empty entries are skipped.
                     foreach (string inc_val in inc.Pattern.Split(new char[]{',', ';'}))
                     {
-                        string incval = inc_val;
-                        incval = incval.Trim();
+                        string incval = inc_val.Trim();
 
                         if (incval == string.Empty)
                             continue;
@@ -231,8 +230,7 @@ namespace GarreLix.FileManage.Shared.NAnt
                 {
                     foreach (string exc_val in exc.Pattern.Split(new char[] { ',', ';' }))
                     {
-                        string excval = exc_val;
-                        excval = excval.Trim();
+                        string excval = exc_val.Trim();
                         if (excval == string.Empty)
                             continue;
 
@@ -260,14 +258,11 @@ namespace GarreLix.FileManage.Shared.NAnt
                 // it iterates.
                 if (job.TextList != null && job.TextList.Length > 0)
                 {
-                    oftexts = new ArrayList();
-
                     foreach (FilePatternElement oft in job.TextList)
                     {
                         foreach (string oftxt in oft.Pattern.Split(new char[] { ',', ';' }))
                         {
-                            string txt = oftxt;
-                            txt = txt.Trim();
+                            string txt = oftxt.Trim();
                             if (txt == string.Empty)
                                 continue;
 

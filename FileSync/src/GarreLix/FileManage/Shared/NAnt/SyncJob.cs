@@ -139,7 +139,7 @@ namespace GarreLix.FileManage.Shared.NAnt {
 		/// reset when the transfer ends.
 		/// </summary>
 		private static void OnProgress(object sender, ZenviRa.Net.FTP.IFtpFileTransferArgs args) {
-			double percentComplete = (double) (100 * ((double)args.TotalBytesTransfered / (double)args.TotalBytes));
+			double percentComplete = 100 * ((double)args.TotalBytesTransfered / args.TotalBytes);
 			if(lastPercent == 0) {
 				System.Console.Write("Total: " + args.TotalBytes + " bytes -> ");
 				// A tiny offset marks the header as written while still counting as roughly 0
@@ -343,8 +343,7 @@ namespace GarreLix.FileManage.Shared.NAnt {
 				if (cla[i].IndexOf(name) != -1) {
 					// A flag given as the last argument has no value, so cla[i+1] throws
 					// IndexOutOfRangeException.
-					string val = cla[i+1].Trim();
-					return val;
+					return cla[i+1].Trim();
 				}
 			}
 			string errmsg = "Supplied parameters : " + string.Join(" ", cla)
@@ -413,8 +412,6 @@ namespace GarreLix.FileManage.Shared.NAnt {
 				else {
 					Log("---------------------Sync thread round No. " + round + "  --------");
 				}
-
-				DateTime start_time = DateTime.Now;
 
 				uint files_copied_count = 0;
 				uint files_skipped_count= 0;
@@ -508,10 +505,6 @@ namespace GarreLix.FileManage.Shared.NAnt {
 				if(!done
 					&& !db_reload
 					&& (scan_pass < 0 || scan_pass > round)) {
-
-					DateTime end_time = DateTime.Now;
-
-					TimeSpan	total_duration = end_time - start_time;
 
 					Log(Configs.Items.Length + " configurations processed successfully.");
 					Log("Press <RETURN> to end");
@@ -1118,9 +1111,6 @@ namespace GarreLix.FileManage.Shared.NAnt {
 					Log("Uploading file '" + filepath + "' to file '" + destpath + "'...");
 					ProcessFile(filepath, ref bytes_copied, true);
 
-					DateTime end_time = DateTime.Now;
-
-					TimeSpan	total_duration = end_time - start_time;
 					string log_message = "File processed successfully.\n   ";
 					log_message += "Total bytes copied: " + bytes_copied
 						+ "\n   ";
@@ -1201,9 +1191,6 @@ namespace GarreLix.FileManage.Shared.NAnt {
 		private static void EnsureWindowsPermissions() {
 			if(PermissionsGot)
 				return;
-
-			string SourceUserName	=	CurrentConfig.SourceUsername;
-			string DestinationUser	=	CurrentConfig.DestinationUsername;
 
 			PermissionsGot = true;
 		}
@@ -1331,8 +1318,7 @@ namespace GarreLix.FileManage.Shared.NAnt {
 		/// </summary>
 		private static ZenviRa.Net.FTP.FtpDirectory CreateDestinationFolder_Ftp(string path) {
 
-			string	ftpPath = path;
-			ftpPath = ftpPath.Trim(new Char[] {'/'});
+			string	ftpPath = path.Trim(new Char[] {'/'});
 			string[] subs = ftpPath.Split(new Char[]{'/'});
 
 			ZenviRa.Net.FTP.FtpDirectory dir = SyncJob.Ftp.RootDirectory;
@@ -1631,8 +1617,6 @@ namespace GarreLix.FileManage.Shared.NAnt {
 
 			if(CurrentConfig.DBType.ToUpper() == "FIREBIRD") {
 				FbConnection conn = new FbConnection(ConnectionString);
-				FbCommand comm = new FbCommand();
-				comm.Connection = conn;
 
 				conn.Open();
 				ret = CheckRecordExist(conn, filepath);
@@ -1640,8 +1624,6 @@ namespace GarreLix.FileManage.Shared.NAnt {
 			}
 			else {
 				OleDbConnection conn = new OleDbConnection(ConnectionString);
-				OleDbCommand comm = new OleDbCommand();
-				comm.Connection = conn;
 
 				conn.Open();
 				ret = CheckRecordExist(conn, filepath);
