@@ -190,7 +190,7 @@ public class ConsoleTests
             string job = Job(dir, Configuration("ftp", "transferMode=\"ftp\"", "sourceFolder=\"" + dir["src"] + "\"", ftpPort: ftp.Port.ToString()),
                 Configuration("ftp2", "transferMode=\"ftp\"", "sourceFolder=\"" + dir["other"] + "\"", ftpPort: ftp2.Port.ToString()));
 
-            Programs.Scan(dir.Path, job);
+            Assert.Contains("Server=127.0.0.1:" + ftp.Port, Programs.Scan(dir.Path, job));
             Assert.Equal("b", File.ReadAllText(ftp.Root["site/sub/b.txt"]));
             Assert.Equal("a", File.ReadAllText(ftp.Root["site/a.txt"]));
             Assert.Equal("c", File.ReadAllText(ftp2.Root["site/c.txt"]));

@@ -90,7 +90,7 @@ namespace GarreLix.FileManage.Shared.NAnt {
 					// The port is shown only when it is not the default 21.
 					string port = "";
 					if(Ftp.Port != 21) {
-						port = Ftp.Port.ToString();
+						port = ":" + Ftp.Port.ToString();
 					}
 					// A single handler instance is reused so the setter can detach exactly the
 					// delegate that was attached.
